@@ -279,6 +279,7 @@ namespace VersionSelectorClass
                 {
                     InfoText += "  - " + ProductName + Environment.NewLine;
                 }
+                MessageBox.Show(InfoText, PRODUCTNAME, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else
             {
