@@ -232,43 +232,47 @@ namespace VersionSelectorClass
         {
             List<string> ProductNameInstalledList = new List<string>();
 
-            RegistryKey AutoCADKey = GetAutoCADRegistryKey();
-            if (null != AutoCADKey)
+            using (RegistryKey AutoCADKey = GetAutoCADRegistryKey())
             {
-                for (int m = 0; m < ProductIdsArray.GetLength(0); m++)
+                if (null != AutoCADKey)
                 {
-                    // Check if key is available
-                    if (SubKeyExists(AutoCADKey, ProductIdsArray[m, 0]))
-                        using (RegistryKey ProductIdKey = AutoCADKey.OpenSubKey(ProductIdsArray[m, 0]))
-                        {
-                            for (int n = 0; n < LocaleIdsArray.GetLength(0); n++)
+                    for (int m = 0; m < ProductIdsArray.GetLength(0); m++)
+                    {
+                        // Check if key is available
+                        if (SubKeyExists(AutoCADKey, ProductIdsArray[m, 0]))
+                            using (RegistryKey ProductIdKey = AutoCADKey.OpenSubKey(ProductIdsArray[m, 0]))
                             {
-                                // A locale key name is built from a product id and an LCID. For
-                                // example, 5001 with 409 gives "ACAD-5001:409", looked up under
-                                // the release key such as "R17.0".
-                                string ProductLocale = string.Format("ACAD-{0}:{1}", ProductIdsArray[m, 1], LocaleIdsArray[n, 0]);
-                                if (SubKeyExists(ProductIdKey, ProductLocale))
+                                for (int n = 0; n < LocaleIdsArray.GetLength(0); n++)
                                 {
-                                    RegistryKey ProductLocaleKey = ProductIdKey.OpenSubKey(ProductLocale);
-                                    // A key without a ProductName value is passed over, so it is
-                                    // neither registered nor listed.
-                                    if (null != ProductLocaleKey.GetValue("ProductName"))
+                                    // A locale key name is built from a product id and an LCID. For
+                                    // example, 5001 with 409 gives "ACAD-5001:409", looked up under
+                                    // the release key such as "R17.0".
+                                    string ProductLocale = string.Format("ACAD-{0}:{1}", ProductIdsArray[m, 1], LocaleIdsArray[n, 0]);
+                                    if (SubKeyExists(ProductIdKey, ProductLocale))
                                     {
-                                        // A product is listed only if the registration was
-                                        // actually written. A locale key lacking Applications is
-                                        // silently skipped.
-                                        if (WriteApplicationCommandToAutoCADRegistry(ProductLocaleKey))
+                                        using (RegistryKey ProductLocaleKey = ProductIdKey.OpenSubKey(ProductLocale))
                                         {
-                                            string InstalledProduct = (string)ProductLocaleKey.GetValue("ProductName");
-                                            InstalledProduct += string.Format(" ({0})", LocaleIdsArray[n, 1]);
-                                            ProductNameInstalledList.Add(InstalledProduct);
-                                        }
+                                            // A key without a ProductName value is passed over, so it is
+                                            // neither registered nor listed.
+                                            if (null != ProductLocaleKey.GetValue("ProductName"))
+                                            {
+                                                // A product is listed only if the registration was
+                                                // actually written. A locale key lacking Applications is
+                                                // silently skipped.
+                                                if (WriteApplicationCommandToAutoCADRegistry(ProductLocaleKey))
+                                                {
+                                                    string InstalledProduct = (string)ProductLocaleKey.GetValue("ProductName");
+                                                    InstalledProduct += string.Format(" ({0})", LocaleIdsArray[n, 1]);
+                                                    ProductNameInstalledList.Add(InstalledProduct);
+                                                }
 
+                                            }
+                                        }
                                     }
                                 }
                             }
-                        }
 
+                    }
                 }
             }
 
@@ -296,29 +300,33 @@ namespace VersionSelectorClass
         /// </summary>
         void RemoveFromRegistry()
         {
-            RegistryKey AutoCADKey = GetAutoCADRegistryKey();
-            if (null != AutoCADKey)
+            using (RegistryKey AutoCADKey = GetAutoCADRegistryKey())
             {
-                for (int m = 0; m < ProductIdsArray.GetLength(0); m++)
+                if (null != AutoCADKey)
                 {
-                    // Check if key is available
-                    if (SubKeyExists(AutoCADKey, ProductIdsArray[m, 0]))
-                        using (RegistryKey ProductIdKey = AutoCADKey.OpenSubKey(ProductIdsArray[m, 0]))
-                        {
-                            for (int n = 0; n < LocaleIdsArray.GetLength(0); n++)
+                    for (int m = 0; m < ProductIdsArray.GetLength(0); m++)
+                    {
+                        // Check if key is available
+                        if (SubKeyExists(AutoCADKey, ProductIdsArray[m, 0]))
+                            using (RegistryKey ProductIdKey = AutoCADKey.OpenSubKey(ProductIdsArray[m, 0]))
                             {
-                                string ProductLocale = string.Format("ACAD-{0}:{1}", ProductIdsArray[m, 1], LocaleIdsArray[n, 0]);
-                                if (SubKeyExists(ProductIdKey, ProductLocale))
+                                for (int n = 0; n < LocaleIdsArray.GetLength(0); n++)
                                 {
-                                    RegistryKey ProductLocaleKey = ProductIdKey.OpenSubKey(ProductLocale);
-                                    if (null != ProductLocaleKey.GetValue("ProductName"))
+                                    string ProductLocale = string.Format("ACAD-{0}:{1}", ProductIdsArray[m, 1], LocaleIdsArray[n, 0]);
+                                    if (SubKeyExists(ProductIdKey, ProductLocale))
                                     {
-                                        RemoveApplicationCommandFromAutoCADRegistry(ProductLocaleKey);
+                                        using (RegistryKey ProductLocaleKey = ProductIdKey.OpenSubKey(ProductLocale))
+                                        {
+                                            if (null != ProductLocaleKey.GetValue("ProductName"))
+                                            {
+                                                RemoveApplicationCommandFromAutoCADRegistry(ProductLocaleKey);
+                                            }
+                                        }
                                     }
                                 }
                             }
-                        }
 
+                    }
                 }
             }
             
@@ -338,16 +346,20 @@ namespace VersionSelectorClass
 
                     // CreateSubKey opens the key if it exists, so running Install again overwrites
                     // the same values instead of duplicating them.
-                    RegistryKey AcadLoaderKey = ApplicationsKey.CreateSubKey(this.ACADApplicationsRegistryKey);
-                    AcadLoaderKey.SetValue("DESCRIPTION", this.PRODUCTNAME, RegistryValueKind.String);
-                    AcadLoaderKey.SetValue("LOADCTRLS", 2, RegistryValueKind.DWord);
-                    // The full DLL path depends on TARGETDIR ending in exactly one separator.
-                    string theDllName = this.TARGETDIR + ACADAppDll;
-                    AcadLoaderKey.SetValue("LOADER", theDllName, RegistryValueKind.String);
-                    AcadLoaderKey.SetValue("MANAGED", 1, RegistryValueKind.DWord);
-                    RegistryKey AcadLoaderCommandsKey = AcadLoaderKey.CreateSubKey("Commands");
-                    // The value name and the value are both the command string under Commands.
-                    AcadLoaderCommandsKey.SetValue("PlexEarth", "PlexEarth", RegistryValueKind.String);
+                    using (RegistryKey AcadLoaderKey = ApplicationsKey.CreateSubKey(this.ACADApplicationsRegistryKey))
+                    {
+                        AcadLoaderKey.SetValue("DESCRIPTION", this.PRODUCTNAME, RegistryValueKind.String);
+                        AcadLoaderKey.SetValue("LOADCTRLS", 2, RegistryValueKind.DWord);
+                        // The full DLL path depends on TARGETDIR ending in exactly one separator.
+                        string theDllName = this.TARGETDIR + ACADAppDll;
+                        AcadLoaderKey.SetValue("LOADER", theDllName, RegistryValueKind.String);
+                        AcadLoaderKey.SetValue("MANAGED", 1, RegistryValueKind.DWord);
+                        using (RegistryKey AcadLoaderCommandsKey = AcadLoaderKey.CreateSubKey("Commands"))
+                        {
+                            // The value name and the value are both the command string under Commands.
+                            AcadLoaderCommandsKey.SetValue("PlexEarth", "PlexEarth", RegistryValueKind.String);
+                        }
+                    }
                     Result = true;
 
                 }
