@@ -240,7 +240,7 @@ namespace VersionSelectorClass
                     {
                         // Check if key is available
                         if (SubKeyExists(AutoCADKey, ProductIdsArray[m, 0]))
-                            using (RegistryKey ProductIdKey = AutoCADKey.OpenSubKey(ProductIdsArray[m, 0]))
+                            using (RegistryKey ReleaseKey = AutoCADKey.OpenSubKey(ProductIdsArray[m, 0]))
                             {
                                 for (int n = 0; n < LocaleIdsArray.GetLength(0); n++)
                                 {
@@ -248,9 +248,9 @@ namespace VersionSelectorClass
                                     // example, 5001 with 409 gives "ACAD-5001:409", looked up under
                                     // the release key such as "R17.0".
                                     string ProductLocale = string.Format("ACAD-{0}:{1}", ProductIdsArray[m, 1], LocaleIdsArray[n, 0]);
-                                    if (SubKeyExists(ProductIdKey, ProductLocale))
+                                    if (SubKeyExists(ReleaseKey, ProductLocale))
                                     {
-                                        using (RegistryKey ProductLocaleKey = ProductIdKey.OpenSubKey(ProductLocale))
+                                        using (RegistryKey ProductLocaleKey = ReleaseKey.OpenSubKey(ProductLocale))
                                         {
                                             // A key without a ProductName value is passed over, so it is
                                             // neither registered nor listed.
@@ -308,14 +308,14 @@ namespace VersionSelectorClass
                     {
                         // Check if key is available
                         if (SubKeyExists(AutoCADKey, ProductIdsArray[m, 0]))
-                            using (RegistryKey ProductIdKey = AutoCADKey.OpenSubKey(ProductIdsArray[m, 0]))
+                            using (RegistryKey ReleaseKey = AutoCADKey.OpenSubKey(ProductIdsArray[m, 0]))
                             {
                                 for (int n = 0; n < LocaleIdsArray.GetLength(0); n++)
                                 {
                                     string ProductLocale = string.Format("ACAD-{0}:{1}", ProductIdsArray[m, 1], LocaleIdsArray[n, 0]);
-                                    if (SubKeyExists(ProductIdKey, ProductLocale))
+                                    if (SubKeyExists(ReleaseKey, ProductLocale))
                                     {
-                                        using (RegistryKey ProductLocaleKey = ProductIdKey.OpenSubKey(ProductLocale))
+                                        using (RegistryKey ProductLocaleKey = ReleaseKey.OpenSubKey(ProductLocale))
                                         {
                                             if (null != ProductLocaleKey.GetValue("ProductName"))
                                             {
