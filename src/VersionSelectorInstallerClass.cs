@@ -395,10 +395,10 @@ namespace VersionSelectorClass
         bool SubKeyExists(RegistryKey ParentKey, string SubKeyName)
         {
             bool Exists = false;
-            string[] ProductsArray = ParentKey.GetSubKeyNames();
-            for (int k = 0; k < ProductsArray.Length; k++)
+            string[] SubKeyNames = ParentKey.GetSubKeyNames();
+            for (int k = 0; k < SubKeyNames.Length; k++)
             {
-                if (string.Compare(ProductsArray[k], SubKeyName) == 0)
+                if (string.Compare(SubKeyNames[k], SubKeyName) == 0)
                 {
                     Exists = true;
                     break;
