@@ -351,8 +351,7 @@ namespace VersionSelectorClass
                         AcadLoaderKey.SetValue("DESCRIPTION", this.PRODUCTNAME, RegistryValueKind.String);
                         AcadLoaderKey.SetValue("LOADCTRLS", 2, RegistryValueKind.DWord);
                         // The full DLL path depends on TARGETDIR ending in exactly one separator.
-                        string theDllName = this.TARGETDIR + ACADAppDll;
-                        AcadLoaderKey.SetValue("LOADER", theDllName, RegistryValueKind.String);
+                        AcadLoaderKey.SetValue("LOADER", this.TARGETDIR + ACADAppDll, RegistryValueKind.String);
                         AcadLoaderKey.SetValue("MANAGED", 1, RegistryValueKind.DWord);
                         using (RegistryKey AcadLoaderCommandsKey = AcadLoaderKey.CreateSubKey("Commands"))
                         {
